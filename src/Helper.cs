@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Linq.Expressions;
+using System.Reflection;
+using Newtonsoft.Json;
+
+namespace PersistenceFramework
+{
+    internal class Helper
+    {
+        /// <summary>
+        /// Keyed by short type name plus property name. A property that does not exist is cached as
+        /// null too.
+        /// </summary>
+        private static readonly Dictionary<string, PropertyInfo> PropertyInfoMap = new Dictionary<string, PropertyInfo>();
+
+        /// <summary>
+        /// Only positive results map to true; zero and negatives give false.
+        /// </summary>
+        public static bool IntResultToBool(int result)
+        {
+            if (result > 0)
+                return true;
+            else
+                return false;
+        }
+        
+        public static int BoolResultToInt(bool result)
+        {
+            if (result)
+                return 1;
+            else
+                return 0;            
+        }
+        
+        /// <summary>
+        /// Get property by reflection from an object given the property name
+        /// </summary>
+        public static object GetPropValue(object src, string propName)
+        {
+            // e.g. "LogDto,UserId". A missing property yields null instead of throwing.
+            var key = src.GetType().Name + "," + propName;
+            if (!PropertyInfoMap.TryGetValue(key, out var info))
+            {
+                info = src.GetType().GetProperty(propName);
+                PropertyInfoMap.Add(key, info);
+            }
+
+            return info?.GetValue(src, null);
+        }
+
+        /// <summary>
+        /// Set property by reflection from an object given the property name and value
+        /// </summary>
+        public static bool SetPropValue(object src, string propName, object value)
+        {
+            var key = src.GetType().Name + "," + propName;
+            if (!PropertyInfoMap.TryGetValue(key, out var info))  
+            {
+                info = src.GetType().GetProperty(propName);
+                PropertyInfoMap.Add(key, info);
+            }
+
+            // False only for a missing property; SetValue can still throw on a wrong value type or
+            // read-only property.
+            if (info == null) return false;
+            info.SetValue(src, value);
+            return true;
+        }
+
+        /// <summary>
+        /// Get the property attribute name from the [JsonProperty...] attribute given an object property reference
+        /// </summary>
+        public static string GetPropertyAttribute<TType>(Expression<Func<TType, object>> property)
+        {
+            // Only a direct member access passes. A value-type property is boxed into a Convert
+            // node and is rejected here.
+            var expression = property.Body as MemberExpression;
+            
+            if (expression == null)
+                throw new ArgumentException("Expression must be a property");
+
+            // The member must carry [JsonProperty]; otherwise the attribute is null and reading
+            // PropertyName throws.
+            return expression.Member.GetCustomAttribute<JsonPropertyAttribute>().PropertyName;
+        }        
+    }
+}
