@@ -75,7 +75,7 @@ namespace PersistenceFramework
         {
             if (_persistenceSettings.DebugDetailMode)
             {
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("InitialiseAsync")}| for model: |{typeof(T)}|, Id: |{(Dto == null ? "" : Dto.Id)}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("InitialiseAsync")}| for model: |{typeof(T)}|, Id: |{(Dto == null ? "" : Dto.Id)}");
             }
 
             // A null or empty id together with a null or zero localId means a new record, so a
@@ -112,7 +112,7 @@ namespace PersistenceFramework
         {
             if (_persistenceSettings.DebugDetailMode)
             {
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("InitialiseAsync")}| for model: |{typeof(T)}|, Id: |{(Dto == null ? "" : Dto.Id)}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("InitialiseAsync")}| for model: |{typeof(T)}|, Id: |{(Dto == null ? "" : Dto.Id)}");
             }
 
             Dto = dto;
@@ -149,7 +149,7 @@ namespace PersistenceFramework
         {
             if (_persistenceSettings.DebugMode)
             {
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("SaveAsync")}| for model: |{typeof(T)}|, Id: |{(Dto == null ? "" : Dto.Id)}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("SaveAsync")}| for model: |{typeof(T)}|, Id: |{(Dto == null ? "" : Dto.Id)}");
             }
 
             bool resultOk = false;
@@ -315,7 +315,7 @@ namespace PersistenceFramework
         {
             if (_persistenceSettings.DebugMode)
             {
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("SyncPendingAsync")}| for model: |{typeof(T)}|, Id: |{(idto == null ? "" : idto.Id)}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("SyncPendingAsync")}| for model: |{typeof(T)}|, Id: |{(idto == null ? "" : idto.Id)}");
             }
 
             TDto dto = idto as TDto;
@@ -341,7 +341,7 @@ namespace PersistenceFramework
         {
             if (_persistenceSettings.DebugMode)
             {
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}||Calling {GetType().Name} |{LogHelpers.GetMethodName("PostPending")}| for model: |{typeof(T).Name}|, Id: |{(dto == null ? "" : dto.Id)}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType().Name} |{LogHelpers.GetMethodName("PostPending")}| for model: |{typeof(T).Name}|, Id: |{(dto == null ? "" : dto.Id)}");
             }
 
             var url = GetPostUrl();
@@ -526,7 +526,7 @@ namespace PersistenceFramework
         {
             if (_persistenceSettings.DebugDetailMode)
             {
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("SaveChildrenAsync")}| for model: |{typeof(T)}|, Id: |{(Dto == null ? "" : Dto.Id)}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("SaveChildrenAsync")}| for model: |{typeof(T)}|, Id: |{(Dto == null ? "" : Dto.Id)}");
             }
 
             return true;
@@ -567,7 +567,7 @@ namespace PersistenceFramework
         {
             if (_persistenceSettings.DebugDetailMode)
             {
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("PrivateFromDtoAsync")}| for model: |{typeof(T)}|, Id: |{(dto == null ? "" : dto.Id)}|, LocalId: |{(dto == null ? 0 : dto.LocalId)}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("PrivateFromDtoAsync")}| for model: |{typeof(T)}|, Id: |{(dto == null ? "" : dto.Id)}|, LocalId: |{(dto == null ? 0 : dto.LocalId)}");
             }
 
             var DebugStart = DateTime.Now;
@@ -584,7 +584,7 @@ namespace PersistenceFramework
             {
                 if (_persistenceSettings.DebugDetailMode)
                 {
-                    Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("PrivateFromDtoAsync")}| for model: |{typeof(T)}|, Id: |{(dto == null ? "" : dto.Id)}|, LocalId: |{(dto == null ? 0 : dto.LocalId)}");
+                    Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("PrivateFromDtoAsync")}| for model: |{typeof(T)}|, Id: |{(dto == null ? "" : dto.Id)}|, LocalId: |{(dto == null ? 0 : dto.LocalId)}");
                 }
 
                 await GetChildrenFromDatabaseAsync(dto);
@@ -596,7 +596,7 @@ namespace PersistenceFramework
 
             if (_persistenceSettings.DebugDetailMode)
             {
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}||End Calling {GetType()} |{LogHelpers.GetMethodName("PrivateFromDtoAsync")}| for model: |{typeof(T)}|, Id: |{(dto == null ? "" : dto.Id)}|, LocalId: |{(dto == null ? 0 : dto.LocalId)}|, Delay: |{(DateTime.Now.Subtract(DebugStart).Milliseconds)}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||End Calling {GetType()} |{LogHelpers.GetMethodName("PrivateFromDtoAsync")}| for model: |{typeof(T)}|, Id: |{(dto == null ? "" : dto.Id)}|, LocalId: |{(dto == null ? 0 : dto.LocalId)}|, Delay: |{(DateTime.Now.Subtract(DebugStart).Milliseconds)}");
             }
         }
 

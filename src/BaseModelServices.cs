@@ -43,7 +43,7 @@ namespace PersistenceFramework
             _iocContainer = PersistenceRegistration.Current.IocContainer;
             _persistenceSettings = _iocContainer.Resolve<IPersistenceSettings>();
             if (_persistenceSettings.DebugDetailMode)
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}||Calling {GetType()} ");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType()} ");
             if (_persistenceSettings.LogLevel > 5)
             {
                 var properties = new Dictionary<string, string> { { "Constructor", $"Creating BaseModelServices for {GetType()}" } };
@@ -83,7 +83,7 @@ namespace PersistenceFramework
         public virtual async Task<List<T>> GetAllAsync(bool ignoreCache = false, bool getChildren = true)
         {
             if (_persistenceSettings.DebugDetailMode)
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("GetAllAsync")}| bool ignoreCache = {ignoreCache}, bool getChildren = {getChildren}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("GetAllAsync")}| bool ignoreCache = {ignoreCache}, bool getChildren = {getChildren}");
             // The cached list is reused only when it holds the unfiltered set (no parent id) built
             // with the same children flag.
             if (CachedModels != null && !ignoreCache && CacehedModelGetChildren == getChildren && CachedModelParentId == null)
@@ -123,7 +123,7 @@ namespace PersistenceFramework
                 ExceptionService.HandleAsync(new Exception("Parent object is not a model"));
 
             if (_persistenceSettings.DebugDetailMode)
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("GetAllForParentAsync")}|{parentObj.GetType()}Id = {parent.Id}, bool ignoreCache = {ignoreCache}, bool getChildren = {getChildren}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("GetAllForParentAsync")}|{parentObj.GetType()}Id = {parent.Id}, bool ignoreCache = {ignoreCache}, bool getChildren = {getChildren}");
 
             if (CachedModels != null && !ignoreCache && CacehedModelGetChildren == getChildren && CachedModelParentType == parent.GetType())
             {
@@ -213,7 +213,7 @@ namespace PersistenceFramework
         protected virtual async Task<List<T>> GetAllFromDtoAsync(List<TDto> dtos, bool getChildren = true)
         {
             if (_persistenceSettings.DebugDetailMode)
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("GetAllFromDtoAsync")}|List<{typeof(TDto)}>, bool getChildren = {getChildren}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("GetAllFromDtoAsync")}|List<{typeof(TDto)}>, bool getChildren = {getChildren}");
             var results = new List<T>();
             if (dtos == null)
                 return results;
@@ -233,7 +233,7 @@ namespace PersistenceFramework
         public virtual async Task<T> GetAsync(string id, int? localId = null, bool getChildren = true)
         {
             if (_persistenceSettings.DebugDetailMode)
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("GetAsync")}|Id={id}|LocalId = {localId},  bool getChildren = {getChildren}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("GetAsync")}|Id={id}|LocalId = {localId},  bool getChildren = {getChildren}");
             // The cache is searched by Id when one is given, otherwise by LocalId. A miss loads
             // the model from storage.
             if (CachedModels != null && CachedModels.Count > 0)
@@ -262,11 +262,10 @@ namespace PersistenceFramework
         public virtual async Task<bool> SaveAllDtosAsync(List<TDto> dtos)
         {
             if (_persistenceSettings.DebugDetailMode)
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("SaveAllDtosAsync")}|List<{typeof(TDto)}>");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("SaveAllDtosAsync")}|List<{typeof(TDto)}>");
 
-            // With children, each dto is saved through its model, one at a time, with propagation
-            // and server sync turned off. The first failure returns false, and the saves made
-            // before it are kept.
+            // With children, each dto is saved through its model, one at a time, with server sync
+            // turned off. The first failure returns false, and the saves made before it are kept.
             if (HasChildren())
             {
                 bool result = true;
@@ -276,7 +275,7 @@ namespace PersistenceFramework
                     result = await model.InitialiseAsync(dto);
                     if (!result)
                         return false;
-                    result = await model.SaveAsync(propogateSave: false, shouldSyncWithServer: false);
+                    result = await model.SaveAsync(syncToServer: false);
                     if (!result)
                         return false;
                 }
@@ -302,7 +301,7 @@ namespace PersistenceFramework
                             {
                                 var model = new T();
                                 await model.InitialiseAsync(dto);
-                                await model.SaveAsync(propogateSave: false, shouldSyncWithServer: false);
+                                await model.SaveAsync(syncToServer: false);
                             }
                         }).Wait();
                     }
@@ -372,7 +371,7 @@ namespace PersistenceFramework
         public virtual async Task<RestResponse<T>> GetHttpAsync(string id)
         {
             if (_persistenceSettings.DebugMode)
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}| Calling {GetType()} |{LogHelpers.GetMethodName("GetHttpAsync")}| for model: |{typeof(T)}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}| Calling {GetType()} |{LogHelpers.GetMethodName("GetHttpAsync")}| for model: |{typeof(T)}");
             // Inside the in-sync window, an empty response is returned. Its Result and
             // HttpResponseMessage are both null.
             if (await IsInSyncAsync())
@@ -421,7 +420,7 @@ namespace PersistenceFramework
         public virtual async Task<RestResponse<DataResponse>> GetAllForUserHttpAsync(int userId)
         {
             if (_persistenceSettings.DebugDetailMode)
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}| Calling {GetType()} |{LogHelpers.GetMethodName("GetAllForUserHttpAsync")}| for model: |{typeof(T)}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}| Calling {GetType()} |{LogHelpers.GetMethodName("GetAllForUserHttpAsync")}| for model: |{typeof(T)}");
             var url = $"{typeof(T).Name}?userId={userId}";
             // An endpoint not on the allowed list is reported as a success with no data, so
             // callers treat it as nothing to sync.
@@ -439,7 +438,7 @@ namespace PersistenceFramework
         public virtual async Task<RestResponse<DataResponse>> GetAllHttpAsync()
         {
             if (_persistenceSettings.DebugDetailMode)
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}| Calling {GetType()} |{LogHelpers.GetMethodName("GetAllHttpAsync")}| for model: |{typeof(T)}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}| Calling {GetType()} |{LogHelpers.GetMethodName("GetAllHttpAsync")}| for model: |{typeof(T)}");
             var url = $"{typeof(T).Name}";
             if (!IsValidAPIEndpoint(url))
                 return new RestResponse<DataResponse>()
@@ -456,7 +455,7 @@ namespace PersistenceFramework
         public virtual async Task<RestResponse<DataResponse>> GetAllForParentHttpAsync(object parentModel)
         {
             if (_persistenceSettings.DebugDetailMode)
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}| Calling {GetType()} |{LogHelpers.GetMethodName("GetAllForParentHttpAsync")}| for model: |{typeof(T)}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}| Calling {GetType()} |{LogHelpers.GetMethodName("GetAllForParentHttpAsync")}| for model: |{typeof(T)}");
             var baseModel = parentModel as IModel;
             if(baseModel == null)
                 return new RestResponse<DataResponse>()
@@ -581,7 +580,7 @@ namespace PersistenceFramework
                     successCount++;
             }
             if (_persistenceSettings.DebugMode)
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}| Models saved {GetType()} |{LogHelpers.GetMethodName("GetAllHttpAsync")}| for dto: |{typeof(TDto)}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}| Models saved {GetType()} |{LogHelpers.GetMethodName("GetAllHttpAsync")}| for dto: |{typeof(TDto)}");
 
             // The sync date moves forward only when every record in the batch saved. After a
             // partial save the next request asks for the same window again, so the records that

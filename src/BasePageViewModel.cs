@@ -65,9 +65,7 @@ namespace PersistenceFramework
 
             if ( _persistenceSettings.DebugMode )
             {
-                // "MM" is the month and not minutes, so this time stamp shows hours, month and
-                // seconds.
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}| Calling {GetType()} |{LogHelpers.GetMethodName(".ctor")}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}| Calling {GetType()} |{LogHelpers.GetMethodName(".ctor")}");
             }
             
             // Registered so app-level sleep and resume can reach live view models. Destroy removes
@@ -235,7 +233,7 @@ namespace PersistenceFramework
 	            
             if ( _persistenceSettings.DebugDetailMode )
             {
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}| Appearing {GetType()} |{LogHelpers.GetMethodName( "OnAppearing" )}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}| Appearing {GetType()} |{LogHelpers.GetMethodName( "OnAppearing" )}");
             }
         }
 
@@ -246,7 +244,7 @@ namespace PersistenceFramework
         {
             if ( _persistenceSettings.DebugDetailMode )
             {
-                Console.WriteLine($"{DateTime.Now.ToString("hh:MM:ss.fff")}| Disappearing {GetType()} |{LogHelpers.GetMethodName( "OnDisappearing" )}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}| Disappearing {GetType()} |{LogHelpers.GetMethodName( "OnDisappearing" )}");
             }
         }
 

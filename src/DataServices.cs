@@ -67,7 +67,7 @@ namespace PersistenceFramework
             }
             catch(Exception ex)
             {
-                Console.WriteLine(String.Format("{0}|{1}|{2},\n {3}", DateTime.Now.ToString("hh: MM:ss.fff"), this.GetType(), LogHelpers.GetMethodName("InsertAsync"), ex));
+                Console.WriteLine(String.Format("{0}|{1}|{2},\n {3}", DateTime.Now.ToString("hh: mm:ss.fff"), this.GetType(), LogHelpers.GetMethodName("InsertAsync"), ex));
                 throw;
             }
         }
@@ -90,7 +90,7 @@ namespace PersistenceFramework
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(String.Format("{0}|{1}|{2},\n {3}", DateTime.Now.ToString("hh: MM:ss.fff"), this.GetType(), LogHelpers.GetMethodName("UpdateAsync"), ex));
+                    Console.WriteLine(String.Format("{0}|{1}|{2},\n {3}", DateTime.Now.ToString("hh: mm:ss.fff"), this.GetType(), LogHelpers.GetMethodName("UpdateAsync"), ex));
                     throw;
                 }
             }
@@ -105,7 +105,7 @@ namespace PersistenceFramework
             }
             catch (Exception ex)
             {
-                Console.WriteLine(String.Format("{0}|{1}|{2},\n {3}", DateTime.Now.ToString("hh: MM:ss.fff"), this.GetType(), LogHelpers.GetMethodName("DeleteAsync"), ex));
+                Console.WriteLine(String.Format("{0}|{1}|{2},\n {3}", DateTime.Now.ToString("hh: mm:ss.fff"), this.GetType(), LogHelpers.GetMethodName("DeleteAsync"), ex));
                 throw;
             }
 
@@ -123,7 +123,7 @@ namespace PersistenceFramework
             }
             catch (Exception ex)
             {
-                Console.WriteLine(String.Format("{0}|{1}|{2},\n {3}", DateTime.Now.ToString("hh: MM:ss.fff"), this.GetType(), LogHelpers.GetMethodName("Insert"), ex));
+                Console.WriteLine(String.Format("{0}|{1}|{2},\n {3}", DateTime.Now.ToString("hh: mm:ss.fff"), this.GetType(), LogHelpers.GetMethodName("Insert"), ex));
                 throw;
             }
         }
@@ -152,7 +152,7 @@ namespace PersistenceFramework
                     }
                     catch (Exception ex)
                     {
-                        Console.WriteLine(String.Format("{0}|{1}|{2},\n {3}", DateTime.Now.ToString("hh: MM:ss.fff"), this.GetType(), LogHelpers.GetMethodName("Update"), ex));
+                        Console.WriteLine(String.Format("{0}|{1}|{2},\n {3}", DateTime.Now.ToString("hh: mm:ss.fff"), this.GetType(), LogHelpers.GetMethodName("Update"), ex));
                         throw;
                     }
                 }
@@ -567,6 +567,14 @@ namespace PersistenceFramework
             }
             catch { }
 
+        }
+
+        /// <summary>
+        /// Returns the version of this library's assembly.
+        /// </summary>
+        public string GetAssemblyVersion()
+        {
+            return typeof(DataServices).Assembly.GetName().Version.ToString();
         }
 
         /// <summary>

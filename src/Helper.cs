@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 
 namespace PersistenceFramework
 {
-    internal class Helper
+    internal static class Helper
     {
         /// <summary>
         /// Keyed by short type name plus property name. A property that does not exist is cached as
@@ -17,7 +17,7 @@ namespace PersistenceFramework
         /// <summary>
         /// Only positive results map to true; zero and negatives give false.
         /// </summary>
-        public static bool IntResultToBool(int result)
+        public static bool IntResultToBool(this int result)
         {
             if (result > 0)
                 return true;

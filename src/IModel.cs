@@ -62,7 +62,7 @@ namespace PersistenceFramework
 		/// <returns><c>true</c>, if model was initialised, <c>false</c> otherwise.</returns>
 		/// <param name="dto">Dto record.</param>
 		/// <param name="initialiseChildren">initialises the children for the model - note that for large combined DTOs, you might not necessarily want to do this.</param>
-		Task<bool> InitialiseAsync( IDto dto, bool initialiseChildren );
+		Task<bool> InitialiseAsync( IDto dto, bool initialiseChildren = false );
 
 		/// <summary>
 		/// Populates the model (DTO plus initialised/typed list of children) from a single DTO

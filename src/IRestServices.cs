@@ -17,7 +17,7 @@ namespace PersistenceFramework
 		/// <param name="body">The body of the message, to be posted.</param>
 		/// <param name="customHeaders">Custom dictionary of headers to be added prior to submitting the request.</param>
 		/// <typeparam name="T">The response data type.</typeparam>
-		Task<RestResponse<T>> MakeRequestAsync<T>( string requestUri, HttpMethodExtended method, object body, Dictionary<string, string> customHeaders = null ) where T : class, new();
+		Task<RestResponse<T>> MakeRequestAsync<T>( string requestUri, HttpMethodExtended method, object body = null, Dictionary<string, string> customHeaders = null ) where T : class, new();
 
         /// <summary>
         /// Makes the auth request.

@@ -1,7 +1,5 @@
 using Newtonsoft.Json;
 using Prism.Ioc;
-using PersistenceFramework.Interfaces;
-using PersistenceFramework.Plugin.Interfaces.Dtos;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -195,7 +193,7 @@ namespace PersistenceFramework
 
         #region Optimised Log Methods
 
-        public static void LogNavigationEvent(string pageName, bool exiting)
+        public static void LogNavigationEvent(string pageName, bool exiting = false)
         {
             var log = new LogNavigationMessage()
             {

@@ -56,6 +56,7 @@ namespace PersistenceFramework
 
             containerRegistry.RegisterSingleton<IDataServices, DataServices>();
             containerRegistry.RegisterSingleton<IRestServices, RestServices>();
+            containerRegistry.RegisterSingleton<IReachability, Reachability>();
         }
 
         /// <summary>

@@ -70,7 +70,7 @@ namespace PersistenceFramework
         // overload for T only
         public async Task<RestResponse<T>> MakeRequestAsync<T>(string requestUrl, 
             HttpMethodExtended method, 
-            Object body,
+            Object body = null,
             Dictionary<string, string> customHeaders = null)
             where T : class, new()
         {
