@@ -181,13 +181,10 @@ namespace PersistenceFramework
         /// <returns></returns>
         public async Task<int> DeleteAllAsync<T>() where T : class, IDto, new()
         {
-            // Recreates the table only when the drop reports 0, so callers get the drop result,
-            // not a row count.
+            // The table is dropped and created again, so callers get the drop result, not a row
+            // count.
             var result = await _connectionAsync.DropTableAsync<T>();
-            if (result == 0)
-            {
-                await _connectionAsync.CreateTableAsync<T>();
-            }
+            await _connectionAsync.CreateTableAsync<T>();
 
             return result;
 
