@@ -103,6 +103,7 @@ namespace PersistenceFramework
                 CachedModels = new List<T>();
             else
                 CachedModels = (List<T>)await this.GetAllFromDtoAsync(dtos, getChildren);
+            CacehedModelGetChildren = getChildren;
 
             return CachedModels;
         }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Xamarin.Forms;
 
 namespace PersistenceFramework {
@@ -11,6 +13,12 @@ namespace PersistenceFramework {
     /// </summary>
     public static class NotifyModelStateChange
     {
+        /// <summary>
+        /// The model type names each subscriber is subscribed to, so the register counts each
+        /// subscriber once and only a real subscriber is taken off it.
+        /// </summary>
+        private static readonly ConditionalWeakTable<object, HashSet<string>> _subscriptions = new ConditionalWeakTable<object, HashSet<string>>();
+
         /// <summary>
         /// Defines the Model State on this object
         /// </summary>
@@ -53,7 +61,8 @@ namespace PersistenceFramework {
         public static void Subscribe(object subscriber, Type modelType, Callback callback)
         {
             //add to register of when we are waiting on this
-            NotifyModelStateSubscriptionRegister.Current.Register(modelType.Name);
+            if (_subscriptions.GetOrCreateValue(subscriber).Add(modelType.Name))
+                NotifyModelStateSubscriptionRegister.Current.Register(modelType.Name);
 
             MessagingCenter.Subscribe<IModel,ModelState>(subscriber, modelType.Name, (sender,state) =>
             {
@@ -76,9 +85,8 @@ namespace PersistenceFramework {
         /// <param name="modelType">The type of model we are listening for</param>
         public static void Unsubscribe(object subscriber, Type modelType)
         {
-            NotifyModelStateSubscriptionRegister.Current.Unregister(modelType.Name);
-            // Decrements the count even if this subscriber never subscribed, which can hide a
-            // still-active subscriber.
+            if (_subscriptions.GetOrCreateValue(subscriber).Remove(modelType.Name))
+                NotifyModelStateSubscriptionRegister.Current.Unregister(modelType.Name);
             MessagingCenter.Unsubscribe<IModel,ModelState>(subscriber, modelType.Name);
         }
 
