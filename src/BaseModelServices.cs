@@ -524,7 +524,7 @@ namespace PersistenceFramework
             }
             latestServerRunDate = await GetLastSyncDateAsync(typeof(TDto).Name, localSyncFilter);
             if (latestServerRunDate != null)
-                url += $"?{_persistenceSettings.LastChangedDateKey}={((DateTime)latestServerRunDate).ToString("u", CultureInfo.InvariantCulture)}";
+                url += $"{(url.Contains("?") ? "&" : "?")}{_persistenceSettings.LastChangedDateKey}={((DateTime)latestServerRunDate).ToString("u", CultureInfo.InvariantCulture)}";
 
             var response = await _restServices.MakeRequestAsync<List<TDto>>(url, HttpMethodExtended.Get);
             if(!response.HttpResponseMessage.IsSuccessStatusCode)

@@ -210,9 +210,9 @@ namespace PersistenceFramework
             {
                 var isTimeout = false;
 
-                // A timed-out HttpClient call surfaces as a TaskCanceledException with this
-                // message, so the text is used to tell a timeout from other failures.
-                if (ex.Message == "A task was canceled.")
+                // A timed-out HttpClient call surfaces as a TaskCanceledException, so its type
+                // tells a timeout from other failures.
+                if (ex is TaskCanceledException)
                 {
                     isTimeout = true;
                 }
@@ -476,7 +476,7 @@ namespace PersistenceFramework
             {
                 var isTimeout = false;
 
-                if (ex.Message == "A task was canceled.")
+                if (ex is TaskCanceledException)
                 {
                     isTimeout = true;
                 }
@@ -620,7 +620,7 @@ namespace PersistenceFramework
             {
                 var isTimeout = false;
 
-                if (ex.Message == "A task was canceled.")
+                if (ex is TaskCanceledException)
                 {
                     isTimeout = true;
                 }
