@@ -485,6 +485,7 @@ namespace PersistenceFramework
             public string JsonTextAsBase64 { get; set; }
             public string JsonExtraInfoBase64 { get; set; }
             public double MaxMemoryUsed { get; set; }
+            public string StackTraceAsBase64 { get; set; }
             /// <summary>
             /// Maps to the DTO's ClientTimestamp, which Log sets in UTC at the moment the entry is
             /// created.
@@ -502,6 +503,7 @@ namespace PersistenceFramework
                 DeviceId = dto.DeviceId;
                 MaxMemoryUsed = dto.MaxMemoryUsed;
                 DeviceTimestamp = dto.ClientTimestamp;
+                StackTraceAsBase64 = dto.StackTraceAsBase64;
             }
 
             protected override void ToDtoMapping(LogDto dto)
@@ -514,6 +516,7 @@ namespace PersistenceFramework
                 dto.DeviceId = DeviceId;
                 dto.MaxMemoryUsed = MaxMemoryUsed;
                 dto.ClientTimestamp = DeviceTimestamp;
+                dto.StackTraceAsBase64 = StackTraceAsBase64;
             }
 
             #endregion
