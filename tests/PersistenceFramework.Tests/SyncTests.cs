@@ -203,8 +203,10 @@ namespace PersistenceFramework.Tests
             TestApp.Settings.AutoSyncOnReconnect = true;
             TestApp.Settings.DontResyncWithinMs = 60000;
             var sync = new CustomerSyncService();
+            var completed = 0;
+            sync.SyncComplete += () => completed++;
             sync.StartServerSyncing();
-            Assert.True(await TestApp.WaitFor(() => Task.FromResult(sync.Runs == 1)));
+            Assert.True(await TestApp.WaitFor(() => Task.FromResult(completed == 1)));
 
             Connectivity.NetworkAccess = NetworkAccess.None;
             Connectivity.NetworkAccess = NetworkAccess.Internet;
@@ -214,7 +216,7 @@ namespace PersistenceFramework.Tests
             TestApp.Settings.DontResyncWithinMs = 0;
             Connectivity.NetworkAccess = NetworkAccess.None;
             Connectivity.NetworkAccess = NetworkAccess.Internet;
-            Assert.True(await TestApp.WaitFor(() => Task.FromResult(sync.Runs == 2)));
+            Assert.True(await TestApp.WaitFor(() => Task.FromResult(completed == 2)));
 
             sync.StopServerSyncing();
             Connectivity.NetworkAccess = NetworkAccess.None;
