@@ -277,8 +277,8 @@ namespace PersistenceFramework
             }
 
             /// <summary>
-            /// The finalizer calls Dispose, so a disposed handle that is still finalised logs
-            /// twice; nothing suppresses finalisation.
+            /// The finalizer calls Dispose only for a handle that was never disposed; Dispose
+            /// suppresses finalisation, so each span is logged once.
             /// </summary>
             ~TimeTrackHandle()
             {
@@ -298,6 +298,7 @@ namespace PersistenceFramework
                 // Elapsed time is measured again here, so it may differ slightly from the value
                 // logged above.
                 ExceptionService.TrackEvent(_infoKey, null, "ElapsedTime", (DateTime.Now - _startDate).ToString("G"));
+                GC.SuppressFinalize(this);
             }
         }
 

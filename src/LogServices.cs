@@ -96,6 +96,7 @@ namespace PersistenceFramework
                     ElapsedTime = DateTime.Now - _startDate
                 };
                 Log(null, logMsg);
+                GC.SuppressFinalize(this);
             }
         }
 

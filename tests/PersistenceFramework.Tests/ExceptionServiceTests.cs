@@ -37,14 +37,12 @@ namespace PersistenceFramework.Tests
         }
 
         [Fact]
-        public async Task TrackEventAndTrackTime_AreLogged()
+        public async Task TrackEventAndTrackTime_AreLoggedOnce()
         {
             var marker = Guid.NewGuid().ToString();
 #pragma warning disable CS0618 // the obsolete calls are still part of the surface
             ExceptionService.TrackEvent($"Tapped {marker}", new Dictionary<string, string> { { "page", "Orders" } });
-            using (ExceptionService.TrackTime($"Loading {marker}"))
-            {
-            }
+            Assert.False(await TestApp.LoggedTwice(() => ExceptionService.TrackTime($"Loading {marker}"), $"Loading {marker}"));
 #pragma warning restore CS0618
 
             Assert.True(await TestApp.Logged($"\"Identifier\":\"Tapped {marker}\",\"ExtraInfo\":{{\"page\":\"Orders\"}}"));

@@ -22,7 +22,7 @@ namespace PersistenceFramework.Tests
         }
 
         [Fact]
-        public async Task Wrappers_StorePendingEntries()
+        public async Task Wrappers_StorePendingEntries_TimingsOnce()
         {
             var marker = Guid.NewGuid().ToString();
             LogServices.LogUICotrolAction("Orders", "SaveButton", marker);
@@ -31,9 +31,7 @@ namespace PersistenceFramework.Tests
             LogServices.LogHttpResponse(new { Status = $"reply {marker}" });
             LogServices.LogError($"error {marker}");
             LogServices.LogOldEventEvent($"old {marker}", null);
-            using (LogServices.TrackElapsedTime($"timed {marker}"))
-            {
-            }
+            Assert.False(await TestApp.LoggedTwice(() => LogServices.TrackElapsedTime($"timed {marker}"), $"timed {marker}"));
 
             Assert.True(await TestApp.Logged($"\"ViewName\":\"Orders\",\"UIElement\":\"SaveButton\",\"Action\":\"{marker}\""));
             Assert.True(await TestApp.Logged($"\"ClassName\":\"OrdersViewModel\",\"WhichMethod\":\"Save\""));

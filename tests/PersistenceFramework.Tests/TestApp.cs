@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
 using PersistenceFramework.Stubs.RestServer;
@@ -104,6 +105,27 @@ namespace PersistenceFramework.Tests
         public static Task<bool> Logged(string text)
         {
             return WaitFor(async () => (await LoggedTexts()).Any(t => t.Contains(text)));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void TimeEmptySpan(Func<IDisposable> track)
+        {
+            using (track())
+            {
+            }
+        }
+
+        /// <summary>
+        /// Times an empty span, lets the collector finalise its handle, and tells whether the
+        /// span's elapsed time was logged more than once.
+        /// </summary>
+        public static async Task<bool> LoggedTwice(Func<IDisposable> track, string tracked)
+        {
+            TimeEmptySpan(track);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            var text = $"\"ThingBeingTracked\":\"{tracked}\"";
+            return await WaitFor(async () => (await LoggedTexts()).Count(t => t.Contains(text)) > 1, 1000);
         }
     }
 
