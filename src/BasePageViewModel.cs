@@ -133,9 +133,8 @@ namespace PersistenceFramework
                 }
 
                 // With dialogs on, a non-empty message is shown but never stored or raised, so
-                // ErrorMessage keeps its old value. The dialog task is not awaited. Null passes
-                // this check and is stored.
-                if ( value != "" && _persistenceSettings.ErrorMessagesAsDialogs )
+                // ErrorMessage keeps its old value. The dialog task is not awaited.
+                if ( ! string.IsNullOrEmpty( value ) && _persistenceSettings.ErrorMessagesAsDialogs )
                 {
                     DisplayErrorMessage( value );
                     return;

@@ -79,6 +79,10 @@ namespace PersistenceFramework.Tests
             Assert.True(viewModel.IsError);
             Assert.Equal("", viewModel.ErrorMessage);
             Assert.Contains("Error|Server down", TestApp.Dialogs.Alerts);
+
+            viewModel.ErrorMessage = null;
+            Assert.False(viewModel.IsError);
+            Assert.Single(TestApp.Dialogs.Alerts);
         }
 
         [Fact]
