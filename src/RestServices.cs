@@ -42,7 +42,7 @@ namespace PersistenceFramework
                 // so debug builds on rooted test devices keep their data.
                 if (RootCheck.Current.IsDeviceRooted())
                 {
-                    LogJailBrokenDevice();
+                    LogJailBrokenDevice().GetAwaiter().GetResult();
                 }
             }
         }

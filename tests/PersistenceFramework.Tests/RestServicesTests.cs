@@ -181,7 +181,7 @@ namespace PersistenceFramework.Tests
         }
 
         [Fact]
-        public void RootedDevice_DeletesTheLocalDatabaseOutsideDebugMode()
+        public void RootedDevice_DeletesTheLocalDatabaseAndStopsOutsideDebugMode()
         {
             var places = RootCheck.Current.SuPaths;
             RootCheck.Current.SuPaths = new List<string> { Path.GetTempFileName() };
@@ -192,7 +192,8 @@ namespace PersistenceFramework.Tests
                 Assert.Equal(1, TestApp.Data.GetDatabaseVersion());
 
                 TestApp.Settings.DebugMode = false;
-                new RestServices(TestApp.Settings, TestApp.Resolve<IReachability>(), TestApp.Data);
+                var stop = Assert.Throws<Exception>(() => new RestServices(TestApp.Settings, TestApp.Resolve<IReachability>(), TestApp.Data));
+                Assert.Equal("Jailbroken device, stop application", stop.Message);
                 Assert.Equal(0, TestApp.Data.GetDatabaseVersion());
             }
             finally
