@@ -84,9 +84,9 @@ namespace PersistenceFramework
         {
             if (_persistenceSettings.DebugDetailMode)
                 Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("GetAllAsync")}| bool ignoreCache = {ignoreCache}, bool getChildren = {getChildren}");
-            // The cached list is reused only when it holds the unfiltered set (no parent id) built
+            // The cached list is reused only when it holds the unfiltered set (no parent) built
             // with the same children flag.
-            if (CachedModels != null && !ignoreCache && CacehedModelGetChildren == getChildren && CachedModelParentId == null)
+            if (CachedModels != null && !ignoreCache && CacehedModelGetChildren == getChildren && CachedModelParentId == null && CachedModelParentType == null)
                 return CachedModels;
 
             ClearModelCache();
@@ -121,7 +121,10 @@ namespace PersistenceFramework
         {
             var parent = parentObj as IModel;
             if (parent == null)
+            {
                 ExceptionService.HandleAsync(new Exception("Parent object is not a model"));
+                return new List<T>();
+            }
 
             if (_persistenceSettings.DebugDetailMode)
                 Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||Calling {GetType()} |{LogHelpers.GetMethodName("GetAllForParentAsync")}|{parentObj.GetType()}Id = {parent.Id}, bool ignoreCache = {ignoreCache}, bool getChildren = {getChildren}");
@@ -166,18 +169,19 @@ namespace PersistenceFramework
                 }
             }
 
-            // The cache keys are set before the fetch so that a successful load is cached under
-            // this parent.
-            CachedModelParentId = parent.Id;
-            CachedModelParentLocalId = parent.LocalId;
-            CacehedModelGetChildren = getChildren;
-            CachedModelParentType = parent.GetType();
-
             if (_persistenceSettings.AlwaysCheckSyncServer)
             {
                 if (_persistenceSettings.SyncServerExceptions == null || _persistenceSettings.SyncServerExceptions.Count == 0 || !_persistenceSettings.SyncServerExceptions.Any(x => x == typeof(T)))
                     await GetAllForParentHttpAsync(parent);
             }
+
+            // The cache keys are set after the pull (which clears the cache) and before the fetch,
+            // so that a successful load is cached under this parent.
+            ClearModelCache();
+            CachedModelParentId = parent.Id;
+            CachedModelParentLocalId = parent.LocalId;
+            CacehedModelGetChildren = getChildren;
+            CachedModelParentType = parent.GetType();
 
             try
             {
@@ -414,7 +418,8 @@ namespace PersistenceFramework
 
             return new RestResponse<T>()
             {
-                Result = model
+                Result = model,
+                HttpResponseMessage = response.HttpResponseMessage
             };
         }
 

@@ -63,6 +63,36 @@ namespace PersistenceFramework.Tests
         }
 
         [Fact]
+        public async Task GetAllForParentAsync_CachesOnlyThatParentsList()
+        {
+            var ann = new Customer { Name = "Ann" };
+            await ann.SaveAsync();
+            var cid = new Customer { Name = "Cid" };
+            await cid.SaveAsync();
+            TestApp.Settings.IdsAreGUIDs = false;
+            var bob = new Customer { Name = "Bob" };
+            await bob.SaveAsync();
+            await new Order { CustomerId = ann.Id, Total = 1 }.SaveAsync();
+            await new Order { CustomerLocalId = bob.LocalId, Total = 2 }.SaveAsync();
+
+            using (var services = new OrderServices())
+            {
+                Assert.Empty(await services.GetAllForParentAsync(new object()));
+
+                await services.GetAllAsync();
+                await services.GetAllForParentAsync(cid);
+                Assert.Empty(await services.GetAllForParentAsync(cid));
+
+                await services.GetAllForParentAsync(bob);
+                Assert.Equal(2, (await services.GetAllAsync()).Count);
+
+                TestApp.Settings.AlwaysCheckSyncServer = true;
+                await services.GetAllForParentAsync(ann);
+                Assert.Contains(2d, (await services.GetAllAsync(getChildren: false)).Select(o => o.Total));
+            }
+        }
+
+        [Fact]
         public async Task SaveAllDtosAsync_StoresNewAndUpdatesExistingRows_WithAndWithoutChildren()
         {
             using (var customers = new CustomerServices())

@@ -152,7 +152,9 @@ namespace PersistenceFramework.Tests
             using (var customers = new CustomerServices())
             using (var orders = new OrderServices())
             {
-                Assert.Equal(customer.Name, (await customers.GetHttpAsync(customer.Id)).Result.Name);
+                var reply = await customers.GetHttpAsync(customer.Id);
+                Assert.Equal(customer.Name, reply.Result.Name);
+                Assert.Equal(System.Net.HttpStatusCode.OK, reply.HttpResponseMessage.StatusCode);
                 await orders.GetAllForParentHttpAsync(parent);
             }
 
