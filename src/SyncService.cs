@@ -170,21 +170,23 @@ namespace PersistenceFramework
 
 			Task.Run( async () =>
 			          {
-				          // If DoSyncing or SyncPending throws, this flag stays true and every
-				          // later tick returns early.
 				          syncIsRunning = true;
+				          try
+				          {
+				          	// Do the actual synchronising
+				          	await DoSyncing();
 
-				          // Do the actual synchronising
-				          await DoSyncing();
+				          	// Sync the paused log events
+				          	await LogServices.SyncPending();
 
-				          // Sync the paused log events
-				          await LogServices.SyncPending();
-
-				          // notify synchronisation is complete
-				          SyncComplete?.Invoke();
-				          
-				          // stop repetitions until we want
-				          syncIsRunning = false;
+				          	// notify synchronisation is complete
+				          	SyncComplete?.Invoke();
+				          }
+				          finally
+				          {
+				          	// stop repetitions until we want, even when a sync throws
+				          	syncIsRunning = false;
+				          }
 				          
 			          } );
 		}

@@ -14,8 +14,15 @@ namespace PersistenceFramework.Tests
     {
         public int Runs;
 
+        public bool FailOnce;
+
         public override async Task DoSyncing()
         {
+            if (FailOnce)
+            {
+                FailOnce = false;
+                throw new InvalidOperationException("sync failed");
+            }
             using (var customers = new CustomerServices())
             {
                 await customers.SyncPendingAsync();
@@ -231,6 +238,17 @@ namespace PersistenceFramework.Tests
             off.StartServerSyncing();
             await Task.Delay(300);
             Assert.Equal(0, off.Runs);
+        }
+
+        [Fact]
+        public async Task SyncService_SyncsAgainAfterASyncThrows()
+        {
+            TestApp.Settings.ServerSyncPeriodicityMs = 200;
+            var sync = new CustomerSyncService { FailOnce = true };
+            sync.StartServerSyncing();
+            var synced = await TestApp.WaitFor(() => Task.FromResult(sync.Runs == 1), 2000);
+            sync.StopServerSyncing();
+            Assert.True(synced);
         }
     }
 }
