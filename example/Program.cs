@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Prism.Ioc;
 using Prism.Services;
@@ -24,6 +25,7 @@ namespace PersistenceFramework.Example
                 connection => DataServices.CreateTable<NoteDto>(connection),
                 connection => connection.DropTable<NoteDto>());
             PersistenceRegistration.RegisterTypes(container, container);
+            await DeviceId.GetAsync();
             PersistenceRegistration.Start();
             Console.WriteLine($"Start: database version {container.Resolve<IDataServices>().GetDatabaseVersion()}");
 
@@ -68,6 +70,12 @@ namespace PersistenceFramework.Example
             var pending = (await dataServices.GetAllPendingAsync<LogDto>()).Count;
             await LogServices.SyncPending();
             Console.WriteLine($"Logs sent: {pending} pending before, {(await dataServices.GetAllPendingAsync<LogDto>()).Count} after");
+            var deviceIds = (await container.Resolve<IRestServices>().MakeRequestAsync<List<LogDto>>("log", HttpMethodExtended.Get)).Result.Select(l => l.DeviceId).Distinct().Count();
+            Console.WriteLine($"Device ids in the server's log: {deviceIds}");
+            if (deviceIds != 1)
+            {
+                return 1;
+            }
 
             var update = new AppUpdateService().IsUpdateRequired();
             Console.WriteLine($"Update required: {update.AppUpdateRequiredType}");
