@@ -161,7 +161,7 @@ namespace PersistenceFramework.Tests
             viewModel.Initialize(new NavigationParameters());
             viewModel.OnNavigatedTo(new NavigationParameters());
 
-            Assert.True(await TestApp.WaitFor(async () => (await TestApp.LoggedTexts()).FindAll(t => t.Contains("\"ViewName\":\"Orders\"")).Count == 2));
+            Assert.True(await TestApp.WaitFor(async () => (await TestApp.LoggedTexts()).FindAll(t => t.Contains("\"ViewName\":\"Orders\",\"Exiting\"")).Count == 2));
             Assert.Contains(viewModel, BasePageViewModel.CurrentViewModels);
             viewModel.Destroy();
             Assert.DoesNotContain(viewModel, BasePageViewModel.CurrentViewModels);
