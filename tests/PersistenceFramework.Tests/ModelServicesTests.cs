@@ -45,10 +45,12 @@ namespace PersistenceFramework.Tests
         }
 
         [Fact]
-        public async Task GetAllForParentAsync_MatchesOnTheParentsIdOrElseItsLocalId()
+        public async Task GetAllForParentAsync_MatchesOnTheParentsIdOrElseItsLocalId_AndCachesOnlyThatParentsList()
         {
             var synced = new Customer { Name = "Ann" };
             await synced.SaveAsync();
+            var childless = new Customer { Name = "Cid" };
+            await childless.SaveAsync();
             TestApp.Settings.IdsAreGUIDs = false;
             var unsynced = new Customer { Name = "Bob" };
             await unsynced.SaveAsync();
@@ -57,37 +59,16 @@ namespace PersistenceFramework.Tests
 
             using (var services = new OrderServices())
             {
+                Assert.Empty(await services.GetAllForParentAsync(new object()));
                 Assert.Equal(1, Assert.Single(await services.GetAllForParentAsync(synced)).Total);
                 Assert.Equal(2, Assert.Single(await services.GetAllForParentAsync(unsynced)).Total);
-            }
-        }
-
-        [Fact]
-        public async Task GetAllForParentAsync_CachesOnlyThatParentsList()
-        {
-            var ann = new Customer { Name = "Ann" };
-            await ann.SaveAsync();
-            var cid = new Customer { Name = "Cid" };
-            await cid.SaveAsync();
-            TestApp.Settings.IdsAreGUIDs = false;
-            var bob = new Customer { Name = "Bob" };
-            await bob.SaveAsync();
-            await new Order { CustomerId = ann.Id, Total = 1 }.SaveAsync();
-            await new Order { CustomerLocalId = bob.LocalId, Total = 2 }.SaveAsync();
-
-            using (var services = new OrderServices())
-            {
-                Assert.Empty(await services.GetAllForParentAsync(new object()));
-
-                await services.GetAllAsync();
-                await services.GetAllForParentAsync(cid);
-                Assert.Empty(await services.GetAllForParentAsync(cid));
-
-                await services.GetAllForParentAsync(bob);
                 Assert.Equal(2, (await services.GetAllAsync()).Count);
 
+                await services.GetAllForParentAsync(childless);
+                Assert.Empty(await services.GetAllForParentAsync(childless));
+
                 TestApp.Settings.AlwaysCheckSyncServer = true;
-                await services.GetAllForParentAsync(ann);
+                await services.GetAllForParentAsync(synced);
                 Assert.Contains(2d, (await services.GetAllAsync(getChildren: false)).Select(o => o.Total));
             }
         }
