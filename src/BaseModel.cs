@@ -419,8 +419,9 @@ namespace PersistenceFramework
                 resultDto.TranslateDtoToBaseProperties();
 
                 //Need to check that the record has been updated again since the putPending was sent off
-                //If it has ignore the kill the pending flag
-                var dto2 = await _dataServices.GetAsync<TDto>(dto.Id, null, true);
+                //If it has ignore the kill the pending flag. A record posted with an empty Id is
+                //found by its LocalId.
+                var dto2 = await _dataServices.GetAsync<TDto>(dto.Id, dto.LocalId, true);
 
                 // If either timestamp is missing the check cannot tell, so the reply is accepted.
                 if (dto2?.LocalUpdatedTimestamp == null || dto.LocalUpdatedTimestamp == null || dto2.LocalUpdatedTimestamp <= dto.LocalUpdatedTimestamp)

@@ -87,6 +87,15 @@ namespace PersistenceFramework.Tests
             var stored = await TestApp.Data.GetAsync<CustomerDto>(null, customer.LocalId);
             var onServer = Assert.Single(await OnServer(name));
             Assert.Equal((onServer.Id, onServer.LastUpdatedTimestamp, false), (stored.Id, stored.LastUpdatedTimestamp, stored.Pending));
+
+            // Edited again while its post was in flight: the reply leaves the newer edit in place.
+            var edited = new Customer { Name = name + " sent" };
+            await edited.SaveAsync();
+            var sent = await TestApp.Data.GetAsync<CustomerDto>(null, edited.LocalId);
+            edited.Name = name + " newer";
+            await edited.SaveAsync();
+            Assert.False(await edited.PostPending(sent));
+            Assert.Equal(name + " newer", (await TestApp.Data.GetAsync<CustomerDto>(null, edited.LocalId)).Name);
         }
 
         [Fact]
