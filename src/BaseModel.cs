@@ -597,7 +597,7 @@ namespace PersistenceFramework
 
             if (_persistenceSettings.DebugDetailMode)
             {
-                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||End Calling {GetType()} |{LogHelpers.GetMethodName("PrivateFromDtoAsync")}| for model: |{typeof(T)}|, Id: |{(dto == null ? "" : dto.Id)}|, LocalId: |{(dto == null ? 0 : dto.LocalId)}|, Delay: |{(DateTime.Now.Subtract(DebugStart).Milliseconds)}");
+                Console.WriteLine($"{DateTime.Now.ToString("hh:mm:ss.fff")}||End Calling {GetType()} |{LogHelpers.GetMethodName("PrivateFromDtoAsync")}| for model: |{typeof(T)}|, Id: |{(dto == null ? "" : dto.Id)}|, LocalId: |{(dto == null ? 0 : dto.LocalId)}|, Delay: |{(DateTime.Now.Subtract(DebugStart).TotalMilliseconds)}");
             }
         }
 
