@@ -505,8 +505,9 @@ namespace PersistenceFramework
         {
 
             var databaseVersion = GetDatabaseVersion();
-            // A version of 0 covers both an empty and an unreadable SystemInfo table. An older
-            // version or force drops and recreates every table, so all local data is lost.
+            // A version of 0 covers both an empty and an unreadable SystemInfo table, though not a
+            // busy or locked database, which throws. An older version or force drops and recreates
+            // every table, so all local data is lost.
             if ((databaseVersion == 0 || databaseVersion < _persistenceSettings.CurrentDbVersion) || force)
             {
                 DeleteDatabase();
@@ -582,13 +583,20 @@ namespace PersistenceFramework
         {
             try
             {
-                var systemInfo = _connection.Table<SystemInfo>().FirstOrDefault();
-                return systemInfo == null ? 0 : systemInfo.DatabaseVersion;//there was no current data in the SystemInfo table therefore version is 0
+                // Read as a scalar, which throws on a busy or locked database, where a table query
+                // would just find no row.
+                return _connection.ExecuteScalar<int>("select DatabaseVersion from SystemInfo limit 1");//there was no current data in the SystemInfo table therefore version is 0
+            }
+            catch (SQLiteException ex) when (ex.Result == SQLite3.Result.Busy || ex.Result == SQLite3.Result.Locked)
+            {
+                // A busy or locked database is not an empty one, so it must not trigger a rebuild
+                // that drops its data.
+                throw;
             }
             catch
             {
-                // Any read failure, such as a missing table, counts as version 0 and so triggers a
-                // rebuild.
+                // Any other read failure, such as a missing table, counts as version 0 and so
+                // triggers a rebuild.
                 return 0;
             }
         }

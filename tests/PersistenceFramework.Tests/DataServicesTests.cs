@@ -50,6 +50,14 @@ namespace PersistenceFramework.Tests
             _data.InitialiseDatabase(force: true);
             Assert.Null(await _data.GetAsync<CustomerDto>("forced"));
             Assert.Equal(1, _data.GetDatabaseVersion());
+
+            // A database another connection holds locked is not taken for an empty one (version 0).
+            using (var other = new SQLite.SQLiteConnection(TestApp.DatabasePath))
+            {
+                other.Execute("begin exclusive");
+                Assert.ThrowsAny<SQLite.SQLiteException>(() => _data.GetDatabaseVersion());
+                other.Execute("rollback");
+            }
         }
 
         [Fact]
