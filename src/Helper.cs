@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Reflection;
@@ -9,10 +10,10 @@ namespace PersistenceFramework
     internal static class Helper
     {
         /// <summary>
-        /// Keyed by short type name plus property name. A property that does not exist is cached as
-        /// null too.
+        /// Keyed by full type name plus property name. A property that does not exist is cached as
+        /// null too. Concurrent, as callers on several threads may look up the same key at once.
         /// </summary>
-        private static readonly Dictionary<string, PropertyInfo> PropertyInfoMap = new Dictionary<string, PropertyInfo>();
+        private static readonly ConcurrentDictionary<string, PropertyInfo> PropertyInfoMap = new ConcurrentDictionary<string, PropertyInfo>();
 
         /// <summary>
         /// Only positive results map to true; zero and negatives give false.
@@ -38,12 +39,13 @@ namespace PersistenceFramework
         /// </summary>
         public static object GetPropValue(object src, string propName)
         {
-            // e.g. "LogDto,UserId". A missing property yields null instead of throwing.
-            var key = src.GetType().Name + "," + propName;
+            // e.g. "PersistenceFramework.LogDto,UserId". A missing property yields null instead of
+            // throwing.
+            var key = src.GetType().FullName + "," + propName;
             if (!PropertyInfoMap.TryGetValue(key, out var info))
             {
                 info = src.GetType().GetProperty(propName);
-                PropertyInfoMap.Add(key, info);
+                PropertyInfoMap.TryAdd(key, info);
             }
 
             return info?.GetValue(src, null);
@@ -54,11 +56,11 @@ namespace PersistenceFramework
         /// </summary>
         public static bool SetPropValue(object src, string propName, object value)
         {
-            var key = src.GetType().Name + "," + propName;
+            var key = src.GetType().FullName + "," + propName;
             if (!PropertyInfoMap.TryGetValue(key, out var info))  
             {
                 info = src.GetType().GetProperty(propName);
-                PropertyInfoMap.Add(key, info);
+                PropertyInfoMap.TryAdd(key, info);
             }
 
             // False only for a missing property; SetValue can still throw on a wrong value type or
@@ -73,9 +75,8 @@ namespace PersistenceFramework
         /// </summary>
         public static string GetPropertyAttribute<TType>(Expression<Func<TType, object>> property)
         {
-            // Only a direct member access passes. A value-type property is boxed into a Convert
-            // node and is rejected here.
-            var expression = property.Body as MemberExpression;
+            // A value-type property is boxed, so its member access sits inside a Convert node.
+            var expression = property.Body as MemberExpression ?? (property.Body as UnaryExpression)?.Operand as MemberExpression;
             
             if (expression == null)
                 throw new ArgumentException("Expression must be a property");
