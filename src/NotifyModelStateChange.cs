@@ -70,9 +70,11 @@ namespace PersistenceFramework {
                 {
                     callback(sender, state);//ERROR Thrown - could be Item Card in message queue however has been closed, subscriber should unsubscribe OnDisappearing()
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    //ignore exception due to subscriptions attempting to be invoked when objects are disposed
+                    //reported, not thrown: it may come from a subscriber disposed without unsubscribing,
+                    //and the sender has already made its change
+                    ExceptionService.SilentHandle(ex);
                 }
 
             }, null);//null means not ask specific sender
