@@ -53,10 +53,11 @@ namespace PersistenceFramework
          /// </summary>
          private TimerState batchTimer;
         /// <summary>
-        /// Set and cleared inside the background task and read from the timer thread with no lock,
-        /// so two ticks close together can both pass the check.
+        /// Checked and set under syncLock, so of two ticks close together only one starts a sync;
+        /// cleared when the background task ends.
         /// </summary>
         private bool syncIsRunning = false;
+        private readonly object syncLock = new object();
 
 		/// <summary>
 		/// Only ever written as NotSleep in the shown code and never read here.
@@ -149,28 +150,31 @@ namespace PersistenceFramework
 				Connectivity.ConnectivityChanged += ConnectivityChanged;
 			}
 			
-			if ( syncIsRunning )
-				return; // we are already syncing - no point in doing it again justnow
-
-			// Throttle. With DontResyncWithinMs = 10000, a reconnect 4 s after a timer tick is
-			// ignored. DateTime.Now is local time, so clock changes shift the window.
-			if ( ((TimeSpan)(DateTime.Now - LastSynced)).TotalMilliseconds < _persistenceSettings.DontResyncWithinMs)
+			lock ( syncLock )
 			{
-				if ( _persistenceSettings.DebugMode)
-					Console.WriteLine($"Within {_persistenceSettings.DontResyncWithinMs} milliseconds since last sync ... not syncing");
-				return;
-			}
+				if ( syncIsRunning )
+					return; // we are already syncing - no point in doing it again justnow
 
-			// Stamped before the task starts, so the throttle counts from the start of the sync
-			// and not its end.
-			LastSynced = DateTime.Now;
+				// Throttle. With DontResyncWithinMs = 10000, a reconnect 4 s after a timer tick is
+				// ignored. DateTime.Now is local time, so clock changes shift the window.
+				if ( ((TimeSpan)(DateTime.Now - LastSynced)).TotalMilliseconds < _persistenceSettings.DontResyncWithinMs)
+				{
+					if ( _persistenceSettings.DebugMode)
+						Console.WriteLine($"Within {_persistenceSettings.DontResyncWithinMs} milliseconds since last sync ... not syncing");
+					return;
+				}
+
+				// Stamped before the task starts, so the throttle counts from the start of the sync
+				// and not its end.
+				LastSynced = DateTime.Now;
+				syncIsRunning = true;
+			}
 			
 			if ( _persistenceSettings.DebugMode )
                 Console.WriteLine($"Synchronisation started");
 
 			Task.Run( async () =>
 			          {
-				          syncIsRunning = true;
 				          try
 				          {
 				          	// Do the actual synchronising
