@@ -411,6 +411,7 @@ namespace PersistenceFramework
             var model = new T();
             if (await model.SaveDtoAsync(dto))
             {
+                LastSyncCheckDate = DateTime.Now;
                 // A per-id sync date is recorded only for models that sync individually.
                 if (model.ShouldSyncIndividual)
                     await UpdateLastSyncDateAsync(typeof(TDto).Name, serverDate: response.ServerRunDate, filter: id);
@@ -603,6 +604,7 @@ namespace PersistenceFramework
                 // When the server sends no run date, the newest LastUpdatedTimestamp in the batch
                 // becomes the sync date for this filter.
                 await UpdateLastSyncDateAsync(typeof(TDto).Name, serverDate: response.ServerRunDate == null ? defaultLastUpdateDate : response.ServerRunDate, filter: localSyncFilter);
+                LastSyncCheckDate = DateTime.Now;
                 return new RestResponse<DataResponse>()
                 {
                     Result = dataResult,
@@ -686,7 +688,8 @@ namespace PersistenceFramework
         }
 
         /// <summary>
-        /// Reports in sync while less than DefaultIsInSyncTime has passed since LastSyncCheckDate.
+        /// Reports in sync while less than DefaultIsInSyncTime has passed since LastSyncCheckDate,
+        /// the time of this instance's last pull that stored all it got.
         /// </summary>
         private async Task<bool> IsInSyncAsync()
         {
