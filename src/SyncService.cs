@@ -186,6 +186,11 @@ namespace PersistenceFramework
 				          	// notify synchronisation is complete
 				          	SyncComplete?.Invoke();
 				          }
+				          catch ( Exception ex )
+				          {
+				          	// reported, as nothing awaits this task
+				          	ExceptionService.SilentHandle( ex );
+				          }
 				          finally
 				          {
 				          	// stop repetitions until we want, even when a sync throws

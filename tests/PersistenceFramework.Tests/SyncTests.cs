@@ -250,13 +250,17 @@ namespace PersistenceFramework.Tests
         }
 
         [Fact]
-        public async Task SyncService_SyncsAgainAfterASyncThrows()
+        public async Task SyncService_ReportsASyncThatThrowsAndSyncsAgain()
         {
-            TestApp.Settings.ServerSyncPeriodicityMs = 200;
+            TestApp.Settings.AutoSyncOnReconnect = true;
             var sync = new CustomerSyncService { FailOnce = true };
             sync.StartServerSyncing();
+            var reported = await TestApp.Logged("sync failed");
+            Connectivity.NetworkAccess = NetworkAccess.None;
+            Connectivity.NetworkAccess = NetworkAccess.Internet;
             var synced = await TestApp.WaitFor(() => Task.FromResult(sync.Runs == 1), 2000);
             sync.StopServerSyncing();
+            Assert.True(reported);
             Assert.True(synced);
         }
     }
