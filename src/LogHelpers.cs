@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Prism.Ioc;
 
@@ -20,12 +21,12 @@ namespace PersistenceFramework
         }
         
         /// <summary>
-        /// GetMethod throws AmbiguousMatchException when several public overloads share the name.
+        /// True when the object's type has a public method of that name, overloaded or not.
         /// </summary>
         public static bool HasMethod(this object objectToCheck, string methodName)
         {
             var type = objectToCheck.GetType();
-            return type.GetMethod(methodName) != null;
+            return type.GetMethods().Any(method => method.Name == methodName);
         }
         
     }

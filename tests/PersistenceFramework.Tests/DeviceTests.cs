@@ -54,6 +54,7 @@ namespace PersistenceFramework.Tests
             Assert.Equal("3.9.2", AppVersionHelper.Build("3.9.2", ""));
             Assert.Equal(nameof(Helpers_BuildVersionsAndNameMethods), LogHelpers.GetMethodName());
             Assert.True("text".HasMethod("ToUpperInvariant"));
+            Assert.True("text".HasMethod("Split"));
             Assert.False("text".HasMethod("Fly"));
         }
 
