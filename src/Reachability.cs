@@ -56,9 +56,10 @@ namespace PersistenceFramework
             switch (connectivityCheck)
             {
                 case NetworkAccess.None:
+                    return NetworkStatus.Disconnected;
                 case NetworkAccess.Unknown:
                 case NetworkAccess.Local:
-                    // Local-only access is reported as Unknown, the same as having no connection.
+                    // Local-only access is reported as Unknown.
                     return NetworkStatus.Unknown;
 
                 // The mapping is fixed: constrained internet is reported as Wi-Fi and full

@@ -28,7 +28,7 @@ namespace PersistenceFramework.Tests
 
             Connectivity.NetworkAccess = NetworkAccess.None;
             Assert.False(reachability.IsHostReachable());
-            Assert.Equal(NetworkStatus.Unknown, reachability.RemoteHostStatus());
+            Assert.Equal(NetworkStatus.Disconnected, reachability.RemoteHostStatus());
 
             TestApp.Settings.DebugMode = true;
             TestApp.Settings.DebugBypassConnectivityTest = true;
