@@ -179,7 +179,7 @@ namespace PersistenceFramework
                     var log = new LogModel();
                     await log.InitialiseAsync(dto, false);
 
-                    log.SaveAsync(false, false);
+                    await log.SaveAsync(false, false);
                 }
                 catch (Exception ex)
                 {
@@ -392,6 +392,7 @@ namespace PersistenceFramework
         private const int RunEveryMs = 10000; //10 seconds
         private const int StartAfterMs = 30000; //30 seconds
         private static LogServices _current;
+        private static readonly object _currentLock = new object();
         /// <summary>
         /// Null members are left out of the JSON, which keeps stored entries smaller.
         /// </summary>
@@ -404,10 +405,11 @@ namespace PersistenceFramework
         public int LogLevel { get => _persistenceSettings.LogLevel; }
 
         /// <summary>
-        /// Created on first use. The constructor resolves services from PersistenceRegistration's
-        /// container, so registration must be finished before any log call.
+        /// Created once, on first use, under a lock. The constructor resolves services from
+        /// PersistenceRegistration's container, so registration must be finished before any log
+        /// call.
         /// </summary>
-        static LogServices Current{ get{ if (_current == null) _current = new LogServices(); return _current; }}
+        static LogServices Current{ get{ lock (_currentLock) { if (_current == null) _current = new LogServices(); return _current; } }}
 
         LogServices()
         {
