@@ -165,6 +165,11 @@ namespace PersistenceFramework
         [Obsolete("Use LogServices instead")]
         public static void TrackEvent(string identifier, Dictionary<string, string> extraInfo, string infoKey = "", string infoValue = "")
         {
+            // A copy, so the background task never changes the caller's dictionary.
+            if (extraInfo != null)
+            {
+                extraInfo = new Dictionary<string, string>(extraInfo);
+            }
             // Runs on a background task, so callers never wait on or see failures, and the
             // settings are read on that thread.
             Task.Run(() =>
@@ -182,7 +187,8 @@ namespace PersistenceFramework
                     }
                     if (infoKey != "")
                     {
-                        // A duplicate infoKey makes Add throw and the event is silently dropped.
+                        // An infoKey already in the caller's dictionary makes Add throw, and the
+                        // event is silently dropped.
                         extraInfo.Add(infoKey, infoValue);
                     }
 
