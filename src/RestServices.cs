@@ -136,8 +136,9 @@ namespace PersistenceFramework
                                     queryString.Append("?");
                                     firstPair = false;
                                 }
-                                // Keys and values are appended exactly as given.
-                                queryString.Append(pair.Key + "=" + pair.Value);
+                                // Keys and values are escaped, so spaces, '&' and '=' reach the
+                                // server as data.
+                                queryString.Append(Uri.EscapeDataString(pair.Key) + "=" + Uri.EscapeDataString(pair.Value ?? ""));
                             }
 
                             requestUrl += queryString;
