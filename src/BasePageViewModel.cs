@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using Prism.Ioc;
 using Prism.Mvvm;
@@ -407,8 +408,8 @@ namespace PersistenceFramework
             if ( commandException != null )
             {
                 CommandInitiated = false;
-                // Rethrowing the held object resets its stack trace to this line.
-                throw commandException;
+                // Rethrown with its original stack trace.
+                ExceptionDispatchInfo.Capture( commandException ).Throw();
             }
 
             // Reached only on success. The failure path clears the flag itself before throwing.
