@@ -414,7 +414,7 @@ namespace PersistenceFramework
         {
             if (response.HttpResponseMessage.IsSuccessStatusCode)
             {
-                TDto resultDto = (TDto)response.Result;
+                TDto resultDto = response.Result;
 
                 resultDto.TranslateDtoToBaseProperties();
 

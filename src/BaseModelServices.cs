@@ -102,7 +102,7 @@ namespace PersistenceFramework
             if (dtos == null || dtos.Count == 0)
                 CachedModels = new List<T>();
             else
-                CachedModels = (List<T>)await this.GetAllFromDtoAsync(dtos, getChildren);
+                CachedModels = await this.GetAllFromDtoAsync(dtos, getChildren);
             CacehedModelGetChildren = getChildren;
 
             return CachedModels;
@@ -200,7 +200,7 @@ namespace PersistenceFramework
                 if (dtos == null || dtos.Count == 0)
                     return new List<T>();
 
-                CachedModels = (List<T>)await GetAllFromDtoAsync(dtos, getChildren);
+                CachedModels = await GetAllFromDtoAsync(dtos, getChildren);
             }
             catch(Exception ex)
             {

@@ -157,7 +157,7 @@ namespace PersistenceFramework
                     // or empty parts are left unset. For example, "{}" is stored as "e30=".
                     if (!string.IsNullOrEmpty(JsonText))
                     {
-                        var textBytes = Encoding.UTF8.GetBytes(JsonText.ToString());
+                        var textBytes = Encoding.UTF8.GetBytes(JsonText);
                         dto.JsonTextAsBase64 = Convert.ToBase64String(textBytes);
                     }
 
@@ -165,13 +165,13 @@ namespace PersistenceFramework
                     if (extraInfo != null)
                     {
                         var extraInfoAsJson = JsonConvert.SerializeObject(extraInfo, jsonSettings);
-                        var jsonBytes = Encoding.UTF8.GetBytes(extraInfoAsJson.ToString());
+                        var jsonBytes = Encoding.UTF8.GetBytes(extraInfoAsJson);
                         dto.JsonExtraInfoBase64 = Convert.ToBase64String(jsonBytes);
                     }
 
                     if (stacktrace != null)
                     {
-                        var baseByres = Encoding.UTF8.GetBytes(stacktrace.ToString());
+                        var baseByres = Encoding.UTF8.GetBytes(stacktrace);
                         dto.StackTraceAsBase64 = Convert.ToBase64String(baseByres);
                     }
 

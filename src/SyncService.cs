@@ -157,7 +157,7 @@ namespace PersistenceFramework
 
 				// Throttle. With DontResyncWithinMs = 10000, a reconnect 4 s after a timer tick is
 				// ignored. DateTime.Now is local time, so clock changes shift the window.
-				if ( ((TimeSpan)(DateTime.Now - LastSynced)).TotalMilliseconds < _persistenceSettings.DontResyncWithinMs)
+				if ( (DateTime.Now - LastSynced).TotalMilliseconds < _persistenceSettings.DontResyncWithinMs)
 				{
 					if ( _persistenceSettings.DebugMode)
 						Console.WriteLine($"Within {_persistenceSettings.DontResyncWithinMs} milliseconds since last sync ... not syncing");
