@@ -74,8 +74,6 @@ namespace PersistenceFramework
             Dictionary<string, string> customHeaders = null)
             where T : class, new()
         {
-            var t1 = DateTime.Now;
-
             var debugTypeName = typeof(T).Name;
 
             // Clear ResponseHeaders in case call does not have any
@@ -179,8 +177,6 @@ namespace PersistenceFramework
                                 stringContent,
                                 httpClient.DefaultRequestHeaders.ToString()));
 
-                        var t = DateTime.Now;
-
                         switch (method)
                         {
                             case HttpMethodExtended.Post:
@@ -273,8 +269,7 @@ namespace PersistenceFramework
                 return restResponse;
             }
 
-            string content1 = null;
-            content1 = await httpResponse.Content.ReadAsStringAsync();
+            var responseContent = await httpResponse.Content.ReadAsStringAsync();
 
             // Results start as an empty T. DELETE and PATCH replies, and POST/PUT replies with
             // empty content, return this default object rather than null.
@@ -285,17 +280,17 @@ namespace PersistenceFramework
                 case HttpMethodExtended.Post:
                 case HttpMethodExtended.Put:
                     {
-                        if (!string.IsNullOrEmpty(content1))
+                        if (!string.IsNullOrEmpty(responseContent))
                         {
                             // A reply with no quote, brace or bracket is treated as a bare
                             // identifier. For example, the body 42 is stored as Id "42" on an IDto
                             // result.
-                            if (content1.IndexOfAny(new[] { '"', '{', '[' }) == -1)
+                            if (responseContent.IndexOfAny(new[] { '"', '{', '[' }) == -1)
                             {
                                 // Not in JSON format, must just be plain string
                                 try
                                 {
-                                    ((IDto)result).Id = content1;
+                                    ((IDto)result).Id = responseContent;
                                 }
                                 catch
                                 {
@@ -310,11 +305,11 @@ namespace PersistenceFramework
                                 // JSON format
                                 try
                                 {
-                                    result = JsonConvert.DeserializeObject<T>(content1, jsonSettings);
+                                    result = JsonConvert.DeserializeObject<T>(responseContent, jsonSettings);
                                 }
                                 catch (Exception ex)
                                 {
-                                    var reasonPhrase = $"Failed to deserialize [{debugTypeName}]: Exception: {ex} Content: {content1}";
+                                    var reasonPhrase = $"Failed to deserialize [{debugTypeName}]: Exception: {ex} Content: {responseContent}";
                                     if (_persistenceSettings.DebugMode)
                                         Console.WriteLine(reasonPhrase);
 
@@ -335,7 +330,7 @@ namespace PersistenceFramework
                     }
                 case HttpMethodExtended.Get:
                     // HttpGet, assume json
-                    if (content1 == "")
+                    if (responseContent == "")
                     {
                         restResponse.HttpResponseMessage.ReasonPhrase = "Empty content returned from the server";
                         return restResponse;
@@ -343,11 +338,11 @@ namespace PersistenceFramework
 
                     try
                     {
-                        result = JsonConvert.DeserializeObject<T>(content1, jsonSettings);
+                        result = JsonConvert.DeserializeObject<T>(responseContent, jsonSettings);
                     }
                     catch (Exception ex)
                     {
-                        var reasonPhrase = $"Failed to deserialize [{debugTypeName}]: Exception: {ex} Content: {content1}";
+                        var reasonPhrase = $"Failed to deserialize [{debugTypeName}]: Exception: {ex} Content: {responseContent}";
                         if (_persistenceSettings.DebugMode)
                             Console.WriteLine(reasonPhrase);
 
@@ -400,8 +395,6 @@ namespace PersistenceFramework
             where T : class, new()
         {
             var debugTypeName = typeof(T).Name;
-
-            var t1 = DateTime.Now;
 
             // Clear ResponseHeaders in case call does not have any
             ResponseHeaders = null;
@@ -572,8 +565,6 @@ namespace PersistenceFramework
         public async Task<RestResponse<byte[]>> MakeByteRequestAsync(string requestUrl)
         {
             var debugTypeName = "";
-
-            var t1 = DateTime.Now;
 
             // Clear ResponseHeaders in case call does not have any
             ResponseHeaders = null;

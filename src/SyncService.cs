@@ -112,13 +112,12 @@ namespace PersistenceFramework
 			
 			batchTimer = new TimerState();
 			
-			TimerCallback tcb = SyncProcess;
 			// The first tick fires after ServerSyncDelayMs, and then every
 			// ServerSyncPeriodicityMs. For example, 5000 and 60000 give ticks at 5 s, 65 s and 125
 			// s.
 			int firstDelayMS = _persistenceSettings.ServerSyncDelayMs;
 			int intervalMS = _persistenceSettings.ServerSyncPeriodicityMs;
-			var stateTimer = new Timer(tcb,
+			var stateTimer = new Timer(SyncProcess,
 									   batchTimer,
 									   firstDelayMS,
 									   intervalMS);
