@@ -421,10 +421,10 @@ namespace PersistenceFramework
                 //Need to check that the record has been updated again since the putPending was sent off
                 //If it has ignore the kill the pending flag. A record posted with an empty Id is
                 //found by its LocalId.
-                var dto2 = await _dataServices.GetAsync<TDto>(dto.Id, dto.LocalId, true);
+                var storedDto = await _dataServices.GetAsync<TDto>(dto.Id, dto.LocalId, true);
 
                 // If either timestamp is missing the check cannot tell, so the reply is accepted.
-                if (dto2?.LocalUpdatedTimestamp == null || dto.LocalUpdatedTimestamp == null || dto2.LocalUpdatedTimestamp <= dto.LocalUpdatedTimestamp)
+                if (storedDto?.LocalUpdatedTimestamp == null || dto.LocalUpdatedTimestamp == null || storedDto.LocalUpdatedTimestamp <= dto.LocalUpdatedTimestamp)
                 {
                     dto.Pending = Pending = false;
                     // Writes to both the dto and this model, so a record posted with an empty Id

@@ -281,24 +281,24 @@ namespace PersistenceFramework
 				return true;
 
 			// one or more errors
-			int errl = ErrorMessageArray.Count;
-			string errmsg = "";
+			int errorCount = ErrorMessageArray.Count;
+			string message = "";
 			// With one error the message is that error alone, with no joining.
-			if ( errl == 1 )
-				errmsg = ErrorMessageArray[ 0 ];
+			if ( errorCount == 1 )
+				message = ErrorMessageArray[ 0 ];
 
 			// At most maxErrors messages are joined. For example, 7 errors with maxErrors 5 give
 			// five joined texts plus " (+ 2 more)".
-			if ( errl > 1 )
-				errmsg = string.Join( ". ", ErrorMessageArray.Take( maxErrors ) );
+			if ( errorCount > 1 )
+				message = string.Join( ". ", ErrorMessageArray.Take( maxErrors ) );
 
-			if ( errl > maxErrors )
-				errmsg = errmsg + $" (+ {errl - maxErrors} more)";
+			if ( errorCount > maxErrors )
+				message = message + $" (+ {errorCount - maxErrors} more)";
 
 			// The message is still built when display is suppressed, but only the false result
 			// tells the caller.
 			if ( ! ignoreErrorDisplay )
-				ErrorMessage = errmsg;
+				ErrorMessage = message;
 
 			return false;
 		}
@@ -329,19 +329,19 @@ namespace PersistenceFramework
                 return true;
 
             // one or more warnings
-            int errl = WarningMessageArray.Count;
-            string errmsg = "";
-            if ( errl == 1 )
-                errmsg = WarningMessageArray[ 0 ];
+            int warningCount = WarningMessageArray.Count;
+            string message = "";
+            if ( warningCount == 1 )
+                message = WarningMessageArray[ 0 ];
 
             // Unlike errors, all warnings are joined with no cap, one per line.
-            if ( errl > 1 )
-                errmsg = string.Join( ".\n", WarningMessageArray.AsEnumerable() );
+            if ( warningCount > 1 )
+                message = string.Join( ".\n", WarningMessageArray.AsEnumerable() );
 
             if ( !ignoreWarningDisplay )
             {
                 // Stored before the dialog so overrides of DisplayWarningMessage can read it.
-                WarningMessage = errmsg;
+                WarningMessage = message;
                 response = await DisplayWarningMessage( WarningMessage );
             }
 

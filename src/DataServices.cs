@@ -338,16 +338,16 @@ namespace PersistenceFramework
         /// If creating or migrating the table fails, it is dropped and recreated, discarding its
         /// rows.
         /// </summary>
-        public static void CreateTable<T>(SQLiteConnection _connection) where T : class, IDto, new()
+        public static void CreateTable<T>(SQLiteConnection connection) where T : class, IDto, new()
         {
             try
             {
-                _connection.CreateTable<T>();
+                connection.CreateTable<T>();
             }
             catch
             {
-                _connection.DropTable<T>();
-                _connection.CreateTable<T>();
+                connection.DropTable<T>();
+                connection.CreateTable<T>();
             }
         }
 

@@ -41,22 +41,22 @@ namespace PersistenceFramework
                 // never uses.
                 if (!persistenceSettings.DebugMode)
                 {
-                    var string1 = JsonConvert.SerializeObject(dictionary, jsonSettings);
+                    var dictionaryJson = JsonConvert.SerializeObject(dictionary, jsonSettings);
                     // exception.Message is read here, so a null exception ends in the outer catch
                     // with nothing reported.
-                    LogServices.LogOldEventEvent(currentMethod, null, exception.Message, string1);
+                    LogServices.LogOldEventEvent(currentMethod, null, exception.Message, dictionaryJson);
                     Microsoft.AppCenter.Crashes.Crashes.TrackError(exception, properties);
 
                 }
                 else
                 {
-                    var bob = "";
+                    var debugString = "";
                     if (dictionary != null)
                     {
 
                         foreach (var item in dictionary)
                         {
-                            bob += string.Format("key={0},value={1},", item.Key, item.Value);
+                            debugString += string.Format("key={0},value={1},", item.Key, item.Value);
                         }
                     }
                 }
@@ -144,15 +144,15 @@ namespace PersistenceFramework
         }
 
 
-        private static async Task ShowErrorAsync(string locator)
+        private static async Task ShowErrorAsync(string resourceName)
         {
             try
             {
                 var pageDialogService = PersistenceRegistration.Current.IocContainer.Resolve<IPageDialogService>();
-                ResourceManager _resourceManager = new ResourceManager(Type.GetType("ElvaTor.Resources.Exceptions"));
+                ResourceManager resourceManager = new ResourceManager(Type.GetType("ElvaTor.Resources.Exceptions"));
                 // The resource entry must hold "title;message"; a missing entry or missing ';'
                 // throws and no dialog is shown.
-                var split = _resourceManager.GetString(locator).Split(';');
+                var split = resourceManager.GetString(resourceName).Split(';');
                 await pageDialogService.DisplayAlertAsync(split[0], split[1], "Ok");
             }
             catch { }
@@ -293,13 +293,13 @@ namespace PersistenceFramework
             public void Dispose()
             {
 
-                var m = new LogServices.LogElapsedTimeMessage
+                var message = new LogServices.LogElapsedTimeMessage
                 {
                     ThingBeingTracked = _infoKey,
                     ElapsedTime = DateTime.Now - _startDate
                 };
 
-                LogServices.Log(null,m);
+                LogServices.Log(null,message);
 
                 // Elapsed time is measured again here, so it may differ slightly from the value
                 // logged above.

@@ -171,8 +171,8 @@ namespace PersistenceFramework
 
                     if (stacktrace != null)
                     {
-                        var baseByres = Encoding.UTF8.GetBytes(stacktrace);
-                        dto.StackTraceAsBase64 = Convert.ToBase64String(baseByres);
+                        var stackTraceBytes = Encoding.UTF8.GetBytes(stacktrace);
+                        dto.StackTraceAsBase64 = Convert.ToBase64String(stackTraceBytes);
                     }
 
                     //Save as a pending log
@@ -237,12 +237,12 @@ namespace PersistenceFramework
         {
             // Goes through the shared instance, so it follows the same LogLevel and configuration
             // rules as LogHttpResponse.
-            Current.RealLogApplicaitonData(data);
+            Current.RealLogApplicationData(data);
         }
 
         public static void LogHttpResponse(object response, Dictionary<string, string> extraInfo = null)
         {
-            Current.RealLogApplicaitonData(response, extraInfo);
+            Current.RealLogApplicationData(response, extraInfo);
         }
 
         public static void LogDeviceInfo()
@@ -316,7 +316,7 @@ namespace PersistenceFramework
         /// </summary>
         /// <param name="data">The object to be logged</param>
         /// <param name="extraInfo">extra info about the object</param>
-        void RealLogApplicaitonData(object data, Dictionary<string, string> extraInfo = null)
+        void RealLogApplicationData(object data, Dictionary<string, string> extraInfo = null)
         {
             // Application data is skipped when it is null or when LogLevel is below 2.
             if (data == null || _persistenceSettings.LogLevel < 2)

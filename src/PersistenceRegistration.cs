@@ -165,7 +165,7 @@ namespace PersistenceFramework
             }
         }
 
-        private static void EmptyTestDataSetup(SQLiteConnection _connection = null)
+        private static void EmptyTestDataSetup(SQLiteConnection connection = null)
         {
         }
 

@@ -701,12 +701,12 @@ namespace PersistenceFramework
 
             ResponseHeaders = new Dictionary<string,object>();
 
-            foreach (var x in response.Headers)
+            foreach (var header in response.Headers)
             {
-                if (x.Key.Substring(0,2) == "X-")
+                if (header.Key.Substring(0,2) == "X-")
                 {
-                    var key = x.Key;
-                    var v = new List<string>(x.Value);
+                    var key = header.Key;
+                    var values = new List<string>(header.Value);
 
                     bool success = false;
 
@@ -714,9 +714,9 @@ namespace PersistenceFramework
                     {
                         key = _persistenceSettings.APIVersionHeaderKey;
                         Version parsedVersion = null;
-                        if (v.Count > 0)
+                        if (values.Count > 0)
                         {
-                            success = Version.TryParse(v[0], out parsedVersion);
+                            success = Version.TryParse(values[0], out parsedVersion);
                         }
                         // A value that fails to parse is left out, and a duplicate key is dropped
                         // silently instead of throwing.
@@ -733,10 +733,10 @@ namespace PersistenceFramework
                     {
                         if (key == _persistenceSettings.ProcessedDateHeaderKey)
                         {
-                            DateTime dt = DateTime.MinValue;
-                            if (v.Count > 0)
+                            DateTime processedDate = DateTime.MinValue;
+                            if (values.Count > 0)
                             {
-                                success = DateTime.TryParse(v[0], out dt);
+                                success = DateTime.TryParse(values[0], out processedDate);
                             }
                             if (success)
                             {
@@ -744,7 +744,7 @@ namespace PersistenceFramework
                                 {
                                     // Converting to UTC keeps server run dates comparable no
                                     // matter how the header expressed its offset.
-                                    ResponseHeaders.Add(key, dt.ToUniversalTime());
+                                    ResponseHeaders.Add(key, processedDate.ToUniversalTime());
                                 }
                                 catch
                                 {
@@ -755,21 +755,21 @@ namespace PersistenceFramework
                           {
                             if (key == _persistenceSettings.LogLevelHeaderKey)
                             {
-                                int iValue;
-                                if (Int32.TryParse(v[0], out iValue))
+                                int logLevel;
+                                if (Int32.TryParse(values[0], out logLevel))
                                 {
                                         // The server can change this client's log level at
                                         // runtime, and the change applies to all instances through
                                         // the shared settings.
-                                        _persistenceSettings.LogLevel = iValue;
+                                        _persistenceSettings.LogLevel = logLevel;
                                 }
                             }
                             else
                             {
 
-                                if (v.Count > 0)
+                                if (values.Count > 0)
                                 {
-                                        ResponseHeaders.Add(key, v[0]);
+                                        ResponseHeaders.Add(key, values[0]);
                                 }                      
                             }
                         }
@@ -848,9 +848,9 @@ namespace PersistenceFramework
 
                 if (LastCustomHeaders != null)
                 {
-                    foreach (var h in LastCustomHeaders)
+                    foreach (var header in LastCustomHeaders)
                     {
-                        _httpClient.DefaultRequestHeaders.Add(h.Key, h.Value);
+                        _httpClient.DefaultRequestHeaders.Add(header.Key, header.Value);
                     }
                 }
             }
@@ -928,13 +928,13 @@ namespace PersistenceFramework
         /// <param name="requestUrl">Request URL.</param>
         bool CheckReachability(string requestUrl)
         {
-            int jump1 = requestUrl.IndexOf("/", 10, StringComparison.CurrentCulture);
-            int jump2 = requestUrl.IndexOf("/", jump1 + 1, StringComparison.CurrentCulture);
-            if (jump2 < 0)
+            int hostEnd = requestUrl.IndexOf("/", 10, StringComparison.CurrentCulture);
+            int firstSegmentEnd = requestUrl.IndexOf("/", hostEnd + 1, StringComparison.CurrentCulture);
+            if (firstSegmentEnd < 0)
             {
-                jump2 = requestUrl.Length;
+                firstSegmentEnd = requestUrl.Length;
             }
-            var currentRequest = requestUrl.Substring(0, jump2);
+            var currentRequest = requestUrl.Substring(0, firstSegmentEnd);
 
             if (!_reachability.IsHostReachable(currentRequest))
             {
